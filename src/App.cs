@@ -13,7 +13,7 @@ using System.Windows.Forms;
 internal static class App {
     public const string Host = "203.0.113.10";
     public const string Key = "SERVER_PUBLIC_KEY_PLACEHOLDER";
-    public const string PayloadHash = "3ccd9d5e1f14d1013d12e79c8426a07cc057510fe6d6676309771f03db2bfbdd";
+    public const string PayloadHash = BuildInfo.NativeExeHash;
     public static readonly string ConfigName = "rustdesk-host=" + Host + ",key=" + Key + ",relay=" + Host + ",.exe";
     [STAThread]
     static int Main(string[] args) {
@@ -94,7 +94,7 @@ internal static class App {
     static string InstalledPath() {
         foreach (string root in new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)}) {
             string candidate = Path.Combine(root, "RustDesk", "rustdesk.exe");
-            if (File.Exists(candidate)) return candidate;
+            if (File.Exists(candidate)) return Path.GetFullPath(candidate);
         }
         throw new IOException("RustDesk не найден после установки. Проверьте установку и повторите.");
     }
@@ -115,7 +115,7 @@ internal static class App {
         string exe = Extract(portable);
         RunAndWait(exe, "--silent-install", 120000);
         string installed = InstalledPath();
-        if (Hash(installed) != PayloadHash || Hash(Path.Combine(Path.GetDirectoryName(installed), "librustdesk.dll")) != "e301faa89ff987bfde010ef286e9b90a9a251a77f1d843d71c370b58f3970f02") throw new Exception("Установленный RustDesk не совпадает с проверенным пакетом. Настройки не применены.");
+        if (Hash(installed) != PayloadHash || Hash(Path.Combine(Path.GetDirectoryName(installed), "librustdesk.dll")) != BuildInfo.NativeDllHash) throw new Exception("Установленный RustDesk не совпадает с проверенным пакетом. Настройки не применены.");
         RunAndWait(installed, "--config \"" + ConfigName + "\"", 30000);
         return 0;
     }
